@@ -1,0 +1,10 @@
+namespace Plugin.Sdk.Wpf.Controls
+{
+    public enum StatusPanelState
+    {
+        None,
+        Warning,
+        Error,
+        Success
+    }
+}
