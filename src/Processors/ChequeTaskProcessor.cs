@@ -36,8 +36,8 @@ public sealed class ChequeTaskProcessor(ILogger logger,IOperationService operati
             }
 
             var result = _printService.GetOrderReceipt(order, order.Payments);
-            chequeExtensions.BeforeCheque.AddRange(chequeExtensions.BeforeCheque);
-            chequeExtensions.AfterCheque.AddRange(chequeExtensions.AfterCheque);
+            chequeExtensions.BeforeCheque.AddRange(result.BeforeCheque);
+            chequeExtensions.AfterCheque.AddRange(result.AfterCheque);
             
             _printService.TryPrintCopyOrderReceipt(chequeTask,device,chequeExtensions);
             return result;
