@@ -79,6 +79,22 @@ namespace Plugin.App.Tests
             Assert.NotNull(harness.Order(1).CloseTime);
         }
 
+        [Theory]
+        [InlineData(18, true)]
+        [InlineData(0, false)]
+        public void PaymentBlockShowsTerminalTipElseBlankTipLines(int tipPercent, bool tipGiven)
+        {
+            using var harness = new Harness(tipPercent: tipPercent);
+            harness.Front.Execute("order 20");
+            harness.Front.Execute("pay 1 20");
+            harness.Front.Execute("close 1");
+
+            var block = harness.Printed.Substring(harness.Printed.IndexOf("CHEQUE #1"));
+            Assert.Equal(tipGiven, block.Contains("TIP AMOUNT                       USD $3.60"));
+            Assert.Equal(!tipGiven, block.Contains("TIP AMT                         $_____,___"));
+            Assert.Equal(!tipGiven, block.Contains("Percent"));
+        }
+
         [Fact]
         public void SaleOnTerminalBecomesDeliveryOrderPreliminaryPaymentOnce()
         {

@@ -207,7 +207,7 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
 
         if (payData is null) return null;
 
-        var tipItem = order.Payments
+        var tipItem = order.Donations
             .Where(x => x.Type.Id == tipType.Id).
             FirstOrDefault(item => GetPayData(item)?.ReferenceId == payData.ReferenceId);
         return tipItem;
