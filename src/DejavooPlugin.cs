@@ -26,6 +26,9 @@ using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
+using Plugin.Sdk.Wpf.Interfaces;
+using Plugin.Sdk.Wpf.Services;
+using ReactiveUI;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
@@ -66,8 +69,12 @@ namespace Plugin.App
                 .AsImplementedInterfaces().SingleInstance();
             builder.RegisterType<RemotePayWorker>().As<IWorker>().SingleInstance();
             builder.RegisterType<ViewService>().As<IViewService>();
+            // Created in a lambda, so that the WPF types of DialogService load only when a dialog opens.
+            builder.Register<IDialogService>(context => new DialogService(context.Resolve<ILifetimeScope>(), context.Resolve<ILogger>())).SingleInstance();
+            builder.Register(context => (IDialogNotifyService) context.Resolve<IDialogService>());
             builder.RegisterType<DejavooConfiguratorViewModel>();
             builder.RegisterType<AdjustmentTipsViewModel>();
+            builder.RegisterTypes(LoadableTypes().ToArray()).AsClosedTypesOf(typeof(IViewFor<>));
             Container = builder.Build();
 
             var constants = Container.Resolve<IGeneralConstantsService>();
@@ -95,7 +102,7 @@ namespace Plugin.App
 
         internal IContainer Container { get; }
 
-        /// <summary>The plug-in's types, less those that can't load (the WPF views where WPF is missing).</summary>
+        /// <summary>The plug-in's types, less those that can't load (the WPF views where WPF is missing, as under Mono).</summary>
         private static IEnumerable<Type> LoadableTypes()
         {
             try
