@@ -47,7 +47,8 @@ namespace Plugin.App.Tests
             Assert.Empty(harness.Order(1).Payments);
             Assert.Empty(harness.Order(1).Donations);
             var last = harness.Transactions().Last();
-            Assert.Equal(("Return", "0000", 20m), ((string) last["TransactionType"], (string) last["GeneralResponse"]["StatusCode"], (decimal) last["Amounts"]["Amount"]));
+            Assert.Equal(("Return", "0000", 20m, "Credit"),
+                ((string) last["TransactionType"], (string) last["GeneralResponse"]["StatusCode"], (decimal) last["Amounts"]["Amount"], (string) last["PaymentType"]));
         }
 
         [Fact]
