@@ -71,7 +71,6 @@ namespace Resto.Front.Api
     public interface IPaymentProcessor
     {
         string PaymentSystemKey { get; }
-        string PaymentSystemName { get; }
         void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);
         void Pay(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IOperationService operationService,
             IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context);

@@ -56,9 +56,7 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderStatus
     {
         New,
-        Bill,
-        Closed,
-        Deleted
+        Closed
     }
 
     public interface IOrder
