@@ -1,10 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using LazyCache;
 using LazyCache.Providers;
 using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Models;
 using Plugin.App.Services.Configs;
+using Plugin.App.Wpf.ViewModels;
 using Resto.Front.Api;
 using Resto.Front.Api.UI;
 using Serilog.Core;
@@ -40,6 +42,16 @@ namespace Plugin.App.Tests
             var loaded = new DejavooConfigurationService(folder, NewCache(), Logger.None).Get();
             Assert.Equal("http://127.0.0.1:5000", loaded.Server);
             Assert.Equal(["T1:K1:True:7", "T2:K2:False:1"], Array.ConvertAll(loaded.Terminals, t => $"{t.Tpn}:{t.AuthKey}:{t.IsMain}:{t.MerchantNumber}"));
+        }
+
+        [Fact]
+        public void ConfiguratorAddsTerminalWhenStoredConfigFailsToLoad()
+        {
+            var service = new DejavooConfigurationService(new ConfigsFolder(null), NewCache(), Logger.None);
+            var viewModel = new DejavooConfiguratorViewModel(Logger.None, service, null, null, null) { Tpn = "T1", AuthKey = "K1" };
+
+            viewModel.AddTerminalCommand.Execute().Subscribe();
+            Assert.Equal(["T1:True"], viewModel.Terminals.Select(terminal => $"{terminal.Tpn}:{terminal.IsMain}"));
         }
     }
 }

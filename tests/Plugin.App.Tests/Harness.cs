@@ -20,7 +20,8 @@ namespace Plugin.App.Tests
 {
     /// <summary>
     /// The stand-in proxy on a free loopback port (terminal T1:K1, a Visa card, the given tip and a
-    /// 3.5% fee) and the stand-in front with the plug-in started over a fresh configs folder.
+    /// 3.5% fee) and the stand-in front, less the payment type named missingType, with the plug-in
+    /// started over a fresh configs folder.
     /// </summary>
     public sealed class Harness : IDisposable
     {
@@ -29,7 +30,7 @@ namespace Plugin.App.Tests
         public readonly Proxy Proxy;
         public readonly Front Front;
 
-        public Harness(string authkey = "K1", bool isMain = true, decimal tipPercent = 18)
+        public Harness(string authkey = "K1", bool isMain = true, decimal tipPercent = 18, string missingType = null)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -43,6 +44,7 @@ namespace Plugin.App.Tests
                 $"<DejavooConfig><Server>{Url}</Server><Terminals><DejavooTerminal><Tpn>T1</Tpn><AuthKey>{authkey}</AuthKey>" +
                 $"<IsMain>{isMain.ToString().ToLower()}</IsMain></DejavooTerminal></Terminals></DejavooConfig>");
             Front = new Front(configs, ["Anna:1111:admin", "Plugin:<user-pin>"], TextReader.Null, Output);
+            ((List<FrontHost.PaymentType>) Front.GetPaymentTypes()).RemoveAll(type => type.Name == missingType);
             Front.Start();
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using Autofac;
@@ -74,10 +75,26 @@ namespace Plugin.App.Tests
             var copy = printed.IndexOf("CUSTOMER COPY");
             var cheque = printed.IndexOf("CHEQUE #1");
             Assert.True(copy >= 0 && copy < cheque, printed);
+            Assert.Contains(DateTime.Now.ToString("d") + " ", printed.Substring(0, copy));
             Assert.Contains("CHECK #1", printed.Substring(copy, cheque - copy));
             Assert.Contains("RefID:", printed.Substring(copy, cheque - copy));
             Assert.Contains("RefID:", printed.Substring(cheque));
             Assert.NotNull(harness.Order(1).CloseTime);
+        }
+
+        [Fact]
+        public void WithoutTipTypeZeroTipPaymentIsKeptShownOnChequeAndReturnRemovesFee()
+        {
+            using var harness = new Harness(tipPercent: 0, missingType: "Credit Card Tips");
+            harness.Front.Execute("order 20");
+            harness.Front.Execute("pay 1 20");
+            Assert.Equal(["CC Processing Fee 0.70"], Harness.Donations(harness.Order(1)));
+
+            harness.Front.Execute("close 1");
+            Assert.Contains("RefID:", harness.Printed.Substring(harness.Printed.IndexOf("CHEQUE #1")));
+
+            harness.Front.Execute("return 1");
+            Assert.Empty(harness.Order(1).Donations);
         }
 
         [Theory]

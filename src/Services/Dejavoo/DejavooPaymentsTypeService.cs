@@ -41,8 +41,8 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
         var paymentType = GetPaymentTypeByKey(systemKey);
         paymentType ??= _operationService.GetPaymentTypes()
             .FirstOrDefault(item => item.Name == "Credit Card Tips" || item.Name == "Non-cach adjustment tip");
-        _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetTipsType), paymentType?.Name,
-            paymentType?.Id);
+        _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetTipsType), paymentType?.Id,
+            paymentType?.Name);
         return paymentType;
     }
 
@@ -52,8 +52,8 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
         var paymentType = GetPaymentTypeByKey(systemKey);
         paymentType ??= _operationService.GetPaymentTypes()
             .FirstOrDefault(item => item.Name == "CC Processing Fee" || item.Name == "Non-cach adjustment fee");
-        _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetFeeType), paymentType?.Name,
-            paymentType?.Id);
+        _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetFeeType), paymentType?.Id,
+            paymentType?.Name);
         return paymentType;
     }
 
@@ -205,7 +205,7 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
     {
         var payData = GetPayData(paymentItem);
 
-        if (payData is null) return null;
+        if (payData is null || tipType is null) return null;
 
         var tipItem = order.Donations
             .Where(x => x.Type.Id == tipType.Id).

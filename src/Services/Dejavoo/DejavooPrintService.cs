@@ -121,7 +121,7 @@ namespace Plugin.App.Services.Dejavoo
 
                 result.Add(new XElement("left", $"Current terminal: {device.FriendlyName}"));
                 result.Add(new XElement("pair", new XAttribute("left", $"Cash register: {device.SerialNumber}"), new XAttribute("right", $"Till shift:{cafeSession?.Number}")));
-                result.Add(new XElement("pair", new XAttribute("left", "Date:"), new XAttribute("right", $"{chequeTask.OperationTime:d hh:mm tt}")));
+                result.Add(new XElement("pair", new XAttribute("left", "Date:"), new XAttribute("right", $"{chequeTask.OperationTime:d} {chequeTask.OperationTime:hh:mm tt}")));
                 result.Add(new XElement("pair", new XAttribute("left", $"Cashier: {chequeTask.CashierName}"), new XAttribute("right", $"Waiter: {order?.Waiter?.Name}")));
                 result.Add(new XElement("center", "Customer Copy".ToUpper()));
                 result.Add(new XElement("center", $"Check #{chequeTask.OrderNumber}".ToUpper()));
@@ -130,7 +130,7 @@ namespace Plugin.App.Services.Dejavoo
                 result.Add(new XElement("line"));
 
                 order = _operationService.TryGetOrderById(chequeTask.OrderId);
-                foreach (var donation in order.Donations)
+                foreach (var donation in order?.Donations ?? Enumerable.Empty<IPaymentItem>())
                 {
                     result.Add(new XElement("pair", new XAttribute("left", $"[Tip] {donation.Type.Name}"), new XAttribute("right", $"${donation.Sum:F2}")));
                 }
@@ -421,7 +421,7 @@ namespace Plugin.App.Services.Dejavoo
             element.Add(new XElement("center", "________________________"));
             element.Add(new XElement("center", "signature"));
 
-            if (value <= 0)
+            if (value <= 0 && additionalData != null)
             {
                 element.Add(new XElement("np"));
                 var array = new[] { 0.15m, 0.18m, 0.20m }.SelectMany(percent =>

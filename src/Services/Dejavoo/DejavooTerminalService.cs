@@ -328,9 +328,16 @@ namespace Plugin.App.Services.Dejavoo
                     try
                     {
                         var tipType = _paymentsTypeService.GetTipsType();
-                        DeleteDonation(_operationService, order, tipType, paymentData);
+                        if (tipType != null)
+                        {
+                            DeleteDonation(_operationService, order, tipType, paymentData);
+                        }
+
                         var feeType = _paymentsTypeService.GetFeeType();
-                        DeleteDonation(_operationService, order, feeType, paymentData);
+                        if (feeType != null)
+                        {
+                            DeleteDonation(_operationService, order, feeType, paymentData);
+                        }
                     }
                     catch (Exception e)
                     {
@@ -496,7 +503,7 @@ namespace Plugin.App.Services.Dejavoo
                     _logger.Information("[AddDonation] Id:{Id} Name:{Name} Sum:{Sum}", tips.Id, tips.Type.Name, tips.Sum);
                 }
             }
-            else
+            else if (type != null)
             {
                 DeleteDonation(operationService, order, type, data);
             }

@@ -103,8 +103,9 @@ namespace Plugin.App.Wpf.ViewModels
             AddTerminalCommand = ReactiveCommand.CreateFromObservable(AddTerminal, CanAddTerminalObservable)
                 .DisposeWith(_disposables);
 
-            // Starts loading as soon as the view model is built; until the scheduled load runs,
-            // Terminals is null.
+            // Starts loading as soon as the view model is built; Terminals starts empty, so add and
+            // remove work on it even when the load fails.
+            Terminals = new ObservableCollection<DejavooTerminal>();
             LoadConfigCommand.Execute().RunAsync();
         }
 
