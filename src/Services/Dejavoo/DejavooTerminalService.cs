@@ -27,7 +27,7 @@ namespace Plugin.App.Services.Dejavoo
         private readonly IDejavooPrintService _printService;
         private readonly BaseConfigurationService<DejavooConfig> _configurationService;
 
-        private readonly List<string> _sendedReferenceIds;
+        private readonly List<string> _sentReferenceIds;
 
         public DejavooTerminalService(
             ILogger logger,
@@ -46,7 +46,7 @@ namespace Plugin.App.Services.Dejavoo
             _printService = printService;
             _configurationService = configurationService;
 
-            _sendedReferenceIds = new List<string>();
+            _sentReferenceIds = new List<string>();
         }
 
         public void RemotePay(IOperationService operationService)
@@ -150,7 +150,7 @@ namespace Plugin.App.Services.Dejavoo
                                     _logger.Information("[DejavooTerminal][{Method}] {@Data}", nameof(RemotePay), payData);
                                 }
                             }
-                            catch (System.Exception e)
+                            catch (Exception e)
                             {
                                 if (e is EntityAlreadyInUseException || e is EntityModifiedException || e is EntityNotFoundException)
                                 {
@@ -409,9 +409,9 @@ namespace Plugin.App.Services.Dejavoo
                 throw new PaymentActionFailedException(errorMessage);
             }
 
-            var type = _paymentsTypeService.GetTipsType();
+            var tipType = _paymentsTypeService.GetTipsType();
 
-            UpdateDonation(operationService, order, type, data, tip);
+            UpdateDonation(operationService, order, tipType, data, tip);
 
             _logger.Information("[DejavooTerminal][{Method}]", nameof(AdjustTipToPayment));
         }
@@ -494,13 +494,13 @@ namespace Plugin.App.Services.Dejavoo
                 }
                 else if (type.Kind == PaymentTypeKind.Card)
                 {
-                    var tips = operationService.AddDonation(_credentials, order, donationType, type,
+                    var donation = operationService.AddDonation(_credentials, order, donationType, type,
                         new CardPaymentItemAdditionalData
                         {
                             CardNumber = data.ToJson(Formatting.Indented)
                         }, true, value);
 
-                    _logger.Information("[AddDonation] Id:{Id} Name:{Name} Sum:{Sum}", tips.Id, tips.Type.Name, tips.Sum);
+                    _logger.Information("[AddDonation] Id:{Id} Name:{Name} Sum:{Sum}", donation.Id, donation.Type.Name, donation.Sum);
                 }
             }
             else if (type != null)
@@ -521,17 +521,17 @@ namespace Plugin.App.Services.Dejavoo
 
             var response = default(RestSharp.RestResponse<ResponseData>);
 
-            if (_sendedReferenceIds.Contains(referenceId))
+            if (_sentReferenceIds.Contains(referenceId))
             {
                 response = GetSaleResult(tpn, authkey, merchantNumber, referenceId);
             }
 
-            var reponseMessage = response?.Data?.GeneralResponse?.Message ?? string.Empty;
-            if (reponseMessage != "Approved")
+            var responseMessage = response?.Data?.GeneralResponse?.Message ?? string.Empty;
+            if (responseMessage != "Approved")
             {
                 response = _paymentClient.Sale(createBody);
 
-                _sendedReferenceIds.Add(referenceId);
+                _sentReferenceIds.Add(referenceId);
             }
 
             return (createBody, response);
