@@ -31,14 +31,12 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
 
     public IPaymentType GetCardType()
     {
-        var systemKey = DejavooCardPaymentProcessor.SystemKey;
-        return GetPaymentTypeByKey(systemKey);
+        return GetPaymentTypeByKey(DejavooCardPaymentProcessor.SystemKey);
     }
 
     public IPaymentType GetTipsType()
     {
-        var systemKey = DejavooTipPaymentProcessor.SystemKey;
-        var paymentType = GetPaymentTypeByKey(systemKey);
+        var paymentType = GetPaymentTypeByKey(DejavooTipPaymentProcessor.SystemKey);
         paymentType ??= _operationService.GetPaymentTypes()
             .FirstOrDefault(item => item.Name == "Credit Card Tips" || item.Name == "Non-cach adjustment tip");
         _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetTipsType), paymentType?.Id,
@@ -48,8 +46,7 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
 
     public IPaymentType GetFeeType()
     {
-        var systemKey = DejavooFeePaymentProcessor.SystemKey;
-        var paymentType = GetPaymentTypeByKey(systemKey);
+        var paymentType = GetPaymentTypeByKey(DejavooFeePaymentProcessor.SystemKey);
         paymentType ??= _operationService.GetPaymentTypes()
             .FirstOrDefault(item => item.Name == "CC Processing Fee" || item.Name == "Non-cach adjustment fee");
         _logger.Information("[DEBUG][{ActionName}] Id:{Id} Name:{Name}", nameof(GetFeeType), paymentType?.Id,
@@ -69,14 +66,12 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
 
     public IPaymentItem GetTipItem(IOrder order, IPaymentItem paymentItem)
     {
-        var tipsType = GetTipsType();
-        return GetTipItem(order, paymentItem, tipsType);
+        return GetDonationItem(order, paymentItem, GetTipsType());
     }
 
     public IPaymentItem GetFeeItem(IOrder order, IPaymentItem paymentItem)
     {
-        var tipsType = GetFeeType();
-        return GetTipItem(order, paymentItem, tipsType);
+        return GetDonationItem(order, paymentItem, GetFeeType());
     }
 
     public DejavooPayData GetPayData(IPaymentItem paymentItem)
@@ -107,9 +102,9 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
                     var payData = GetPayData(item);
                     var tips = payData is not null
                         ? order.Donations
-                            .Where(tips => tips.Type.Id == tipsType.Id)
-                            .Where(tips => GetPayData(tips)?.ReferenceId == payData.ReferenceId)
-                            .Sum(tips => tips.Sum)
+                            .Where(donation => donation.Type.Id == tipsType.Id)
+                            .Where(donation => GetPayData(donation)?.ReferenceId == payData.ReferenceId)
+                            .Sum(donation => donation.Sum)
                         : 0;
                     _logger.Information("[DEBUG][{ActionName}] Tips sum:{TipSum}",
                         nameof(GetDejavooPayments), tips);
@@ -117,7 +112,7 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
                         nameof(GetDejavooPayments), payData.ToJson(Formatting.Indented));
                     _logger.Information("[DEBUG][{ActionName}] Donations:{Donations}",
                         nameof(GetDejavooPayments), order.Donations.ToJson(Formatting.Indented));
-                    var payment = new DejavooPayment
+                    return new DejavooPayment
                     {
                         Amount = item.Sum,
                         CardLast4 = payData?.Last4,
@@ -126,7 +121,6 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
                         PaymentId = item.Id,
                         Tip = tips
                     };
-                    return payment;
                 }));
     }
 
@@ -176,8 +170,7 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
         var id = GetIdForKey(key);
         if (id is null) return null;
 
-        var paymentType = _operationService.GetPaymentTypeById(id.Value);
-        return paymentType;
+        return _operationService.GetPaymentTypeById(id.Value);
     }
 
     private Guid? GetIdForKey(string key)
@@ -201,15 +194,14 @@ public class DejavooPaymentsTypeService : IDejavooPaymentsTypeService
         });
     }
 
-    private IPaymentItem GetTipItem(IOrder order, IPaymentItem paymentItem, IPaymentType tipType)
+    private IPaymentItem GetDonationItem(IOrder order, IPaymentItem paymentItem, IPaymentType type)
     {
         var payData = GetPayData(paymentItem);
 
-        if (payData is null || tipType is null) return null;
+        if (payData is null || type is null) return null;
 
-        var tipItem = order.Donations
-            .Where(x => x.Type.Id == tipType.Id).
-            FirstOrDefault(item => GetPayData(item)?.ReferenceId == payData.ReferenceId);
-        return tipItem;
+        return order.Donations
+            .Where(x => x.Type.Id == type.Id)
+            .FirstOrDefault(item => GetPayData(item)?.ReferenceId == payData.ReferenceId);
     }
 }
