@@ -48,8 +48,7 @@ namespace Plugin.App.Services.Dejavoo
                     return;
                 }
 
-                var paymentCount = payments.Count();
-                if (paymentCount == 1)
+                if (payments.Count() == 1)
                 {
                     return;
                 }
@@ -93,7 +92,7 @@ namespace Plugin.App.Services.Dejavoo
             {
                 if (chequeTask == null)
                 {
-                                throw new ArgumentNullException(nameof(chequeTask));
+                    throw new ArgumentNullException(nameof(chequeTask));
                 }
 
                 if (device == null)
@@ -155,16 +154,11 @@ namespace Plugin.App.Services.Dejavoo
                     result.Add(item.Markup);
                 }
 
-                var document = new Resto.Front.Api.Data.Print.Document
-                {
-                    Markup = result
-                };
-
-                Print(document);
+                Print(new Document { Markup = result });
             }
             catch (Exception ex)
             {
-                _logger.Error(ex, "[{ModuleName}][{MethodName}]: {ErrorMessage}", nameof(DejavooPrintService), nameof(PrintInfo), ex.Message);
+                _logger.Error(ex, "[{ModuleName}][{MethodName}]: {ErrorMessage}", nameof(DejavooPrintService), nameof(TryPrintCopyOrderReceipt), ex.Message);
             }
         }
 
@@ -218,12 +212,7 @@ namespace Plugin.App.Services.Dejavoo
             var result = new XElement("left");
             AddResponseData(result, responseData, description);
 
-            var document = new Document
-            {
-                Markup = result
-            };
-
-            Print(document);
+            Print(new Document { Markup = result });
         }
 
         public void PrintInfo(string description)
@@ -231,12 +220,7 @@ namespace Plugin.App.Services.Dejavoo
             var result = new XElement("left");
             AddResponseData(result, null, description);
 
-            var document = new Document
-            {
-                Markup = result
-            };
-
-            Print(document);
+            Print(new Document { Markup = result });
         }
 
 
@@ -261,12 +245,7 @@ namespace Plugin.App.Services.Dejavoo
                 afterGenerator(payData, result);
             }
 
-            var document = new Document
-            {
-                Markup = result
-            };
-
-            Print(document);
+            Print(new Document { Markup = result });
         }
 
         private void AddPaymentData(IOrder order, IPaymentItem payment, XElement result, DejavooPayData additionalData)
@@ -302,14 +281,14 @@ namespace Plugin.App.Services.Dejavoo
             {
                 if (!string.IsNullOrWhiteSpace(description))
                 {
-                    result.Add(new XElement("left", description ?? string.Empty));
+                    result.Add(new XElement("left", description));
                 }
             }
             else
             {
                 if (responseData.GeneralResponse != null)
                 {
-                    var detailedMessage = (responseData.GeneralResponse.DetailedMessage?.ToUpper() ?? string.Empty);
+                    var detailedMessage = responseData.GeneralResponse.DetailedMessage?.ToUpper() ?? string.Empty;
                     result.Add(new XElement("left", new XElement("f2", detailedMessage)));
                 }
                 if (!string.IsNullOrWhiteSpace(description))
@@ -332,8 +311,8 @@ namespace Plugin.App.Services.Dejavoo
 
                 if (responseData.CardData != null)
                 {
-                    var cardType = (responseData.CardData?.CardType?.ToUpper() ?? string.Empty);
-                    var paymentType = (responseData.PaymentType?.ToUpper() ?? string.Empty);
+                    var cardType = responseData.CardData?.CardType?.ToUpper() ?? string.Empty;
+                    var paymentType = responseData.PaymentType?.ToUpper() ?? string.Empty;
                     var last4 = responseData.CardData?.Last4 ?? string.Empty;
                     if (!string.IsNullOrWhiteSpace(last4))
                     {
@@ -413,8 +392,8 @@ namespace Plugin.App.Services.Dejavoo
             if (value <= 0)
             {
                 element.Add(new XElement("np"));
-                element.Add(new XElement("pair", new XAttribute("left", "TIP AMT"), new XAttribute("right", $"$_____,___")));
-                element.Add(new XElement("pair", new XAttribute("left", "TOTAL AMT"), new XAttribute("right", $"$_____,___")));
+                element.Add(new XElement("pair", new XAttribute("left", "TIP AMT"), new XAttribute("right", "$_____,___")));
+                element.Add(new XElement("pair", new XAttribute("left", "TOTAL AMT"), new XAttribute("right", "$_____,___")));
             }
 
             element.Add(new XElement("np"));
