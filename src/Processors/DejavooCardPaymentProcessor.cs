@@ -42,7 +42,7 @@ public sealed class DejavooCardPaymentProcessor(ILogger logger, ICredentials cre
         catch (Exception exception)
         {
             _logger?.Error(exception, exception.Message);
-            _printService.PrintInfo($"{exception.Message}");
+            _printService.PrintInfo(exception.Message);
             throw new PaymentActionFailedException(
                 $"[SUM:{sum}] Payment: {exception.Message}");
         }
@@ -108,15 +108,15 @@ public sealed class DejavooCardPaymentProcessor(ILogger logger, ICredentials cre
             _logger.Information("Call {MethodName}","ReturnPayment");
             _terminalService.Cancel(orderId, context);
         }
-        catch (PaymentActionFailedException e)
+        catch (PaymentActionFailedException)
         {
             throw;
         }
         catch (Exception e)
         {
             _logger?.Error(e, e.Message);
-            _printService.PrintInfo($"{e.Message}");
-            throw new PaymentActionFailedException($"{e.Message}");
+            _printService.PrintInfo(e.Message);
+            throw new PaymentActionFailedException(e.Message);
         }
     }
 

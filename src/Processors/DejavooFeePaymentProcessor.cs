@@ -16,7 +16,7 @@ public sealed class DejavooFeePaymentProcessor : IPaymentProcessor
 {
     private readonly ILogger _logger;
 
-    public DejavooFeePaymentProcessor( ILogger logger)
+    public DejavooFeePaymentProcessor(ILogger logger)
     {
         _logger = logger;
     }
@@ -38,7 +38,7 @@ public sealed class DejavooFeePaymentProcessor : IPaymentProcessor
             if (string.IsNullOrWhiteSpace(context.GetCustomData()))
                 throw new PaymentActionFailedException("This payment type cannot be added manually.");
         }
-        catch (PaymentActionFailedException paymentActionFailedException)
+        catch (PaymentActionFailedException)
         {
             throw;
         }

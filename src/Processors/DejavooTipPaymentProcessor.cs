@@ -33,7 +33,7 @@ public sealed class DejavooTipPaymentProcessor(ILogger logger) : IPaymentProcess
             if (string.IsNullOrWhiteSpace(context.GetCustomData()))
                 throw new PaymentActionFailedException("This payment type cannot be added manually.");
         }
-        catch (PaymentActionFailedException paymentActionFailedException)
+        catch (PaymentActionFailedException)
         {
             throw;
         }
