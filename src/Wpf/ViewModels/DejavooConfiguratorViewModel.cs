@@ -3,8 +3,8 @@
  * configuration service. The constructor builds the commands and at once runs the load, which
  * replaces Server and Terminals from the stored config. Add and remove change only the in-memory
  * collection, and nothing is persisted until save, which builds a new config from the current
- * properties and then closes the hosting window. The window is reached by casting HostScreen to
- * AppRouterScreen and its View to a Window.
+ * properties and then closes the hosting window. The window is the View of HostScreen, cast to
+ * AppRouterScreen.
  */
 #region
 
@@ -15,7 +15,6 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Plugin.App.Models;
@@ -50,7 +49,7 @@ namespace Plugin.App.Wpf.ViewModels
         /// Dispatcher of the hosting view, used to send work such as closing the window back to the
         /// UI thread; it assumes HostScreen is an AppRouterScreen.
         /// </summary>
-        public Dispatcher Dispatcher => ((DispatcherObject) (HostScreen as AppRouterScreen).View).Dispatcher;
+        public Dispatcher Dispatcher => (HostScreen as AppRouterScreen).View.Dispatcher;
 
         /// <summary>
         /// Уникальный адрес вью.
@@ -118,8 +117,7 @@ namespace Plugin.App.Wpf.ViewModels
         public ReactiveCommand<Unit, Unit> SaveConfigCommand { get; }
 
         public ReactiveCommand<Unit, Unit> CloseCommand =>
-            ReactiveCommand.Create(
-                new Action(((Window) (HostScreen as AppRouterScreen).View).Close));
+            ReactiveCommand.Create((HostScreen as AppRouterScreen).View.Close);
 
         private void RemoveTerminalId(DejavooTerminal terminal)
         {
@@ -182,7 +180,7 @@ namespace Plugin.App.Wpf.ViewModels
 
                             Dispatcher.Invoke(() =>
                             {
-                                ((Window) (HostScreen as AppRouterScreen).View).Close();
+                                (HostScreen as AppRouterScreen).View.Close();
                             });
                         }), RxApp.MainThreadScheduler);
         }
