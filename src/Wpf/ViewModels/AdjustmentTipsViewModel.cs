@@ -144,10 +144,10 @@ namespace Plugin.App.Wpf.ViewModels
                 return;
             }
 
-            var ret = AllPayments?
-                      .Where(item => item.CardLast4.Contains(card)) 
+            var foundPayments = AllPayments?
+                      .Where(item => item.CardLast4.Contains(card))
                       ?? Enumerable.Empty<DejavooPayment>();
-            SearchedPayments = new ObservableCollection<DejavooPayment>(ret);
+            SearchedPayments = new ObservableCollection<DejavooPayment>(foundPayments);
             if (!SearchedPayments.Any())
             {
                 StatusState = StatusPanelState.Warning;
@@ -177,14 +177,14 @@ namespace Plugin.App.Wpf.ViewModels
                 if (SelectedPayment == null)
                 {
                     StatusState = StatusPanelState.Warning;
-                    StatusText = $"To add a tip you need to select a payment.";
+                    StatusText = "To add a tip you need to select a payment.";
                     return;
                 }
 
                 if (Tips < 0)
                 {
                     StatusState = StatusPanelState.Warning;
-                    StatusText = $"To add a tip, you must specify a zero (to cancel a tip) or a positive amount.";
+                    StatusText = "To add a tip, you must specify a zero (to cancel a tip) or a positive amount.";
                     return;
                 }
 
@@ -192,7 +192,7 @@ namespace Plugin.App.Wpf.ViewModels
                 {
                     var confirm = _dialogService.ShowYesNo(
                         string.Empty,
-                        $"Are you sure you want to proceed with the payment?\n" +
+                        "Are you sure you want to proceed with the payment?\n" +
                         $"Tip amount {Tips:F2}",
                         "Yes",
                         "No");
@@ -200,35 +200,35 @@ namespace Plugin.App.Wpf.ViewModels
                     if (!confirm)
                     {
                         StatusState = StatusPanelState.Warning;
-                        StatusText = $"You refused to add a tip.";
+                        StatusText = "You refused to add a tip.";
                         return;
                     }
                 }
 
-                var operationContext = _operationService
+                var order = _operationService
                     .TryGetOrderById(SelectedPayment.OrderId);
-                if (operationContext == null)
+                if (order == null)
                 {
                     StatusState = StatusPanelState.Error;
                     StatusText = $"Order {SelectedPayment.OrderNumber} is no longer available. " +
-                                 $"Perhaps it was changed on another IikoFront terminal.";
+                                 "Perhaps it was changed on another IikoFront terminal.";
                     return;
                 }
-                var paymentItem = operationContext
+                var paymentItem = order
                     .Payments
                     .FirstOrDefault(item => item.Id == SelectedPayment.PaymentId);
                 if (paymentItem == null)
                 {
                     StatusState = StatusPanelState.Error;
                     StatusText = $"Payment {SelectedPayment.PaymentId} is no longer available. " +
-                                 $"Perhaps it was changed on another IikoFront terminal.";
+                                 "Perhaps it was changed on another IikoFront terminal.";
                     return;
                 }
                 try
                 {
                     _terminalService
                         .AdjustTipToPayment(
-                            operationContext,
+                            order,
                             paymentItem,
                             Tips,
                             _operationService);
@@ -240,7 +240,7 @@ namespace Plugin.App.Wpf.ViewModels
                                  "you can continue by selecting a new payment.";
                     _logger.Information("[DEBUG][{ActionName}] OrderId:{OrderId} PaymentId:{PaymentId} PaymentSum:{PaymentSum} Tips:{Tips}",
                         nameof(AdjustTips),
-                        operationContext.Id, paymentItem.Id, paymentItem.Sum, Tips);
+                        order.Id, paymentItem.Id, paymentItem.Sum, Tips);
                 }
                 catch (Exception e)
                 {
