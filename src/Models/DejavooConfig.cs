@@ -97,7 +97,7 @@ public class DejavooTerminal : ReactiveObject
 public class DejavooPayData
 {
     public decimal Amount { get; set; }
-    public decimal  Fee { get; set; }
+    public decimal Fee { get; set; }
     public string Last4 { get; set; }
     public string CardType { get; set; }
     public string PaymentType { get; set; }

@@ -356,9 +356,7 @@ namespace Plugin.App.Services.Dejavoo
 
             data.CreateBody.TipAmount = tip;
 
-            var createBody = data.CreateBody;
-
-            var response = _paymentClient.TipAdjust(createBody);
+            var response = _paymentClient.TipAdjust(data.CreateBody);
 
             if (response.StatusCode == 0)
             {
@@ -681,7 +679,7 @@ namespace Plugin.App.Services.Dejavoo
                 throw new PaymentActionFailedException(errorMessage);
             }
 
-            var payData = new DejavooPayData
+            return new DejavooPayData
             {
                 Amount = amounts.Amount,
                 Fee = amounts.FeeAmount,
@@ -695,8 +693,6 @@ namespace Plugin.App.Services.Dejavoo
                 TransactionNumber = data.TransactionNumber,
                 CreateBody = createBody
             };
-
-            return payData;
         }
     }
 }
